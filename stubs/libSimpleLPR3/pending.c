@@ -46,11 +46,5 @@ EXPORT long SIMPLELPR_TrackedPlateCandidate_representativeCandidate_get(void) { 
 EXPORT long SIMPLELPR_TrackedPlateCandidate_representativeFrameId_get(void) { return not_implemented(__func__); }
 EXPORT long SIMPLELPR_TrackedPlateCandidate_representativeThumbnail_get(void) { return not_implemented(__func__); }
 EXPORT long SIMPLELPR_TrackedPlateCandidate_representativeTimestamp_get(void) { return not_implemented(__func__); }
-EXPORT long SIMPLELPR_VideoFrame_saveAsJPEG(void) { return not_implemented(__func__); }
-EXPORT long SIMPLELPR_VideoSource_isLiveSource_get(void) { return not_implemented(__func__); }
-EXPORT long SIMPLELPR_VideoSource_nextFrame_get(void) { return not_implemented(__func__); }
-EXPORT long SIMPLELPR_VideoSource_reconnect(void) { return not_implemented(__func__); }
-EXPORT long SIMPLELPR_VideoSource_state_get(void) { return not_implemented(__func__); }
 EXPORT long SIMPLELPR_createPlateCandidateTracker(void) { return not_implemented(__func__); }
 EXPORT long SIMPLELPR_createProcessorPool(void) { return not_implemented(__func__); }
-EXPORT long SIMPLELPR_openVideoSource(void) { return not_implemented(__func__); }

@@ -419,28 +419,7 @@ EXPORT Processor *SIMPLELPR_createProcessor(Engine *e)
     return p;
 }
 
-EXPORT uint32_t SIMPLELPR_Processor_numSupportedCountries_get(Processor *p) { (void)p; return NCOUNTRIES; }
-EXPORT int32_t SIMPLELPR_Processor_countryCode_get(Processor *p, uint32_t id, const wchar_t **code)
-{
-    return country_code(p->eng, id, code);
-}
-EXPORT int32_t SIMPLELPR_Processor_countryFromIdWeight_get(Processor *p, uint32_t id, float *w)
-{
-    return weights_get_id(p->eng, &p->s.w, &p->mu, id, w);
-}
-EXPORT int32_t SIMPLELPR_Processor_countryFromStringWeight_get(Processor *p, const wchar_t *code, float *w)
-{
-    return weights_get_code(p->eng, &p->s.w, &p->mu, code, w);
-}
-EXPORT int32_t SIMPLELPR_Processor_countryFromIdWeight_set(Processor *p, uint32_t id, float w)
-{
-    return weights_set_id(p->eng, &p->s.w, &p->mu, id, w);
-}
-EXPORT int32_t SIMPLELPR_Processor_countryFromStringWeight_set(Processor *p, const wchar_t *code, float w)
-{
-    return weights_set_code(p->eng, &p->s.w, &p->mu, code, w);
-}
-EXPORT int32_t SIMPLELPR_Processor_realizeCountryWeights(Processor *p) { return weights_realize(&p->s.w, &p->mu); }
+SETTINGS_EXPORTS(Processor, Processor)
 
 int settings_set_contrast(Engine *e, Settings *s, float f)
 {
@@ -449,13 +428,6 @@ int settings_set_contrast(Engine *e, Settings *s, float f)
     s->contrast = f;
     return 1;
 }
-
-EXPORT float SIMPLELPR_Processor_contrastSensitivityFactor_get(Processor *p) { return p->s.contrast; }
-EXPORT int32_t SIMPLELPR_Processor_contrastSensitivityFactor_set(Processor *p, float f) { return settings_set_contrast(p->eng, &p->s, f); }
-EXPORT int32_t SIMPLELPR_Processor_plateRegionDetectionEnabled_get(Processor *p) { return p->s.regionDetection; }
-EXPORT void SIMPLELPR_Processor_plateRegionDetectionEnabled_set(Processor *p, int32_t b) { p->s.regionDetection = b != 0; }
-EXPORT int32_t SIMPLELPR_Processor_cropToPlateRegionEnabled_get(Processor *p) { return p->s.crop; }
-EXPORT void SIMPLELPR_Processor_cropToPlateRegionEnabled_set(Processor *p, int32_t b) { p->s.crop = b != 0; }
 
 /* Analyses g (or its roi), then frees it. */
 static Candidates *run(Processor *p, Gray *g, int ok, const SIMPLELPR_Rect *roi)

@@ -93,6 +93,23 @@ void gray_free(Gray *g);
 /* Finds and reads plates in g, or in its roi when roi is not NULL; boxes are in g's coordinates. */
 Candidates *analyze_gray(Engine *e, struct TessBaseAPI *api, const Settings *s, const Gray *g, const SIMPLELPR_Rect *roi);
 
+/* The settings and country-weight exports, alike for the processor (P = Processor) and the pool
+ * (P = ProcessorPool); the type T holds the engine eng, a mutex mu and the Settings s. */
+#define SETTINGS_EXPORTS(P, T) \
+    EXPORT uint32_t SIMPLELPR_##P##_numSupportedCountries_get(T *p) { (void)p; return NCOUNTRIES; } \
+    EXPORT int32_t SIMPLELPR_##P##_countryCode_get(T *p, uint32_t id, const wchar_t **c) { return country_code(p->eng, id, c); } \
+    EXPORT int32_t SIMPLELPR_##P##_countryFromIdWeight_get(T *p, uint32_t id, float *w) { return weights_get_id(p->eng, &p->s.w, &p->mu, id, w); } \
+    EXPORT int32_t SIMPLELPR_##P##_countryFromStringWeight_get(T *p, const wchar_t *c, float *w) { return weights_get_code(p->eng, &p->s.w, &p->mu, c, w); } \
+    EXPORT int32_t SIMPLELPR_##P##_countryFromIdWeight_set(T *p, uint32_t id, float w) { return weights_set_id(p->eng, &p->s.w, &p->mu, id, w); } \
+    EXPORT int32_t SIMPLELPR_##P##_countryFromStringWeight_set(T *p, const wchar_t *c, float w) { return weights_set_code(p->eng, &p->s.w, &p->mu, c, w); } \
+    EXPORT int32_t SIMPLELPR_##P##_realizeCountryWeights(T *p) { return weights_realize(&p->s.w, &p->mu); } \
+    EXPORT float SIMPLELPR_##P##_contrastSensitivityFactor_get(T *p) { return p->s.contrast; } \
+    EXPORT int32_t SIMPLELPR_##P##_contrastSensitivityFactor_set(T *p, float f) { return settings_set_contrast(p->eng, &p->s, f); } \
+    EXPORT int32_t SIMPLELPR_##P##_plateRegionDetectionEnabled_get(T *p) { return p->s.regionDetection; } \
+    EXPORT void SIMPLELPR_##P##_plateRegionDetectionEnabled_set(T *p, int32_t b) { p->s.regionDetection = b != 0; } \
+    EXPORT int32_t SIMPLELPR_##P##_cropToPlateRegionEnabled_get(T *p) { return p->s.crop; } \
+    EXPORT void SIMPLELPR_##P##_cropToPlateRegionEnabled_set(T *p, int32_t b) { p->s.crop = b != 0; }
+
 /* ---- video frames (video.c) ---- */
 
 typedef struct VideoFrame { Obj o; uint32_t seq; double ts; int fmt; uint32_t w, h, step; uint8_t *data; } VideoFrame;

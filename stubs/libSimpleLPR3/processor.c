@@ -184,7 +184,7 @@ static Box *char_boxes(PIX *bin, int *count)
     for (int i = 0; i < n; i++) {
         Box b;
         boxaGetBoxGeometry(boxa, i, &b.x, &b.y, &b.w, &b.h);
-        if (b.h >= 10 && b.h <= H * 0.8 && b.w * 10 >= b.h && b.w <= b.h * 1.2)
+        if (b.h >= 10 && b.h <= H * 0.8 && b.w * 10 >= b.h && b.w <= b.h * 2.5) /* two characters may touch */
             out[k++] = b;
     }
     boxaDestroy(&boxa);
@@ -244,6 +244,72 @@ static int fits(const char *text, int n, const char *layout)
     return 1;
 }
 
+/* Reads crop, scaled by scale, as one line; keeps A-Z and 0-9 with their boxes in image coordinates. */
+static int ocr_line(TessBaseAPI *api, PIX *crop, float scale, int ox, int oy, char *text, SIMPLELPR_Element *elems, float *lineConf)
+{
+    PIX *scaled = pixScale(crop, scale, scale);
+    int n = 0;
+    TessBaseAPISetImage2(api, scaled);
+    TessBaseAPISetSourceResolution(api, 300);
+    TessResultIterator *it = TessBaseAPIRecognize(api, NULL) == 0 ? TessBaseAPIGetIterator(api) : NULL;
+    if (it) {
+        *lineConf = TessResultIteratorConfidence(it, RIL_TEXTLINE) / 100.0f;
+        do {
+            char *sym = TessResultIteratorGetUTF8Text(it, RIL_SYMBOL);
+            int l, t, r, b;
+            if (sym && sym[0] && !sym[1] && n < 63 &&
+                TessPageIteratorBoundingBox(TessResultIteratorGetPageIterator(it), RIL_SYMBOL, &l, &t, &r, &b)) {
+                char ch = sym[0] >= 'a' && sym[0] <= 'z' ? (char)(sym[0] - 32) : sym[0];
+                if ((ch >= 'A' && ch <= 'Z') || (ch >= '0' && ch <= '9')) {
+                    float conf = TessResultIteratorConfidence(it, RIL_SYMBOL) / 100.0f;
+                    elems[n] = (SIMPLELPR_Element){conf < 0 ? 0 : conf > 1 ? 1 : conf,
+                        {ox + (int)(l / scale), oy + (int)(t / scale), (int)((r - l) / scale), (int)((b - t) / scale)}, ch};
+                    text[n++] = ch;
+                }
+            }
+            TessDeleteText(sym);
+        } while (TessResultIteratorNext(it, RIL_SYMBOL));
+        TessResultIteratorDelete(it);
+    }
+    TessBaseAPIClear(api);
+    pixDestroy(&scaled);
+    return n;
+}
+
+/* One match for each enabled country one of whose layouts the text fits, highest weight first. */
+static void add_matches(Candidate *c, const Settings *s, const char *text, int n, const SIMPLELPR_Element *elems)
+{
+    float sum = 0;
+    for (int i = 0; i < n; i++)
+        sum += elems[i].fConfidence;
+    c->matches = malloc(sizeof(CountryMatch *) * NCOUNTRIES);
+    for (int k = 0; k < NCOUNTRIES; k++) {
+        int fit = 0;
+        for (int L = 0; L < 3 && g_countries[k].layouts[L]; L++)
+            fit |= fits(text, n, g_countries[k].layouts[L]);
+        if (!fit || s->w.inForce[k] <= 0)
+            continue;
+        CountryMatch *mt = obj_new(sizeof *mt, match_destroy);
+        mt->text = malloc(sizeof(wchar_t) * (n + 1));
+        for (int i = 0; i < n; i++)
+            mt->text[i] = (wchar_t)text[i];
+        mt->text[n] = 0;
+        mt->country = k;
+        mt->conf = sum / n;
+        mt->bbox = c->bbox;
+        mt->n = (uint32_t)n;
+        mt->elems = malloc(sizeof(SIMPLELPR_Element) * n);
+        memcpy(mt->elems, elems, sizeof(SIMPLELPR_Element) * n);
+        /* Ties keep table order. */
+        uint32_t at = c->n;
+        while (at > 0 && s->w.inForce[c->matches[at - 1]->country] < s->w.inForce[k])
+            at--;
+        memmove(c->matches + at + 1, c->matches + at, sizeof(CountryMatch *) * (c->n - at));
+        c->matches[at] = mt;
+        c->n++;
+    }
+}
+
 static Candidate *read_row(TessBaseAPI *api, const Settings *s, const Gray *g, const Row *row, int ox, int oy)
 {
     int m = row->box.h / 4 + 2;
@@ -258,78 +324,27 @@ static Candidate *read_row(TessBaseAPI *api, const Settings *s, const Gray *g, c
             uint8_t v = g->px[(size_t)(y0 + y) * g->step + x0 + x];
             SET_DATA_BYTE(data + y * wpl, x, row->bright ? v : 255 - v);
         }
-    /* Tesseract reads best with characters some 40 pixels high. */
+    char text[64];
+    SIMPLELPR_Element elems[64];
+    float lineConf = 0;
+    int n = 0;
+    /* Tesseract reads best with rows some 40 pixels high, but misses some rows at one size that it
+     * reads at another: a row read as nothing is read again larger. */
     float scale = 40.0f / row->box.h;
     scale = scale < 0.5f ? 0.5f : scale > 4.0f ? 4.0f : scale;
-    PIX *scaled = pixScale(crop, scale, scale);
+    for (int attempt = 0; attempt < 3 && n == 0; attempt++, scale *= 1.5f)
+        n = ocr_line(api, crop, scale, ox + x0, oy + y0, text, elems, &lineConf);
     pixDestroy(&crop);
-    TessBaseAPISetImage2(api, scaled);
-    TessBaseAPISetSourceResolution(api, 300);
-    Candidate *c = NULL;
-    if (TessBaseAPIRecognize(api, NULL) == 0) {
-        char text[64];
-        SIMPLELPR_Element elems[64];
-        int n = 0;
-        float sum = 0;
-        float lineConf = 0;
-        TessResultIterator *it = TessBaseAPIGetIterator(api);
-        if (it) {
-            lineConf = TessResultIteratorConfidence(it, RIL_TEXTLINE) / 100.0f;
-            do {
-                char *sym = TessResultIteratorGetUTF8Text(it, RIL_SYMBOL);
-                int l, t, r, b;
-                if (sym && sym[0] && !sym[1] && n < 63 && TessPageIteratorBoundingBox(TessResultIteratorGetPageIterator(it), RIL_SYMBOL, &l, &t, &r, &b)) {
-                    char ch = sym[0] >= 'a' && sym[0] <= 'z' ? (char)(sym[0] - 32) : sym[0];
-                    if ((ch >= 'A' && ch <= 'Z') || (ch >= '0' && ch <= '9')) {
-                        float conf = TessResultIteratorConfidence(it, RIL_SYMBOL) / 100.0f;
-                        elems[n] = (SIMPLELPR_Element){conf < 0 ? 0 : conf > 1 ? 1 : conf,
-                            {ox + x0 + (int)(l / scale), oy + y0 + (int)(t / scale), (int)((r - l) / scale), (int)((b - t) / scale)}, ch};
-                        text[n++] = ch;
-                        sum += elems[n - 1].fConfidence;
-                    }
-                }
-                TessDeleteText(sym);
-            } while (TessResultIteratorNext(it, RIL_SYMBOL));
-            TessResultIteratorDelete(it);
-        }
-        if (n > 0) {
-            c = obj_new(sizeof *c, candidate_destroy);
-            c->bright = row->bright;
-            c->bbox = (SIMPLELPR_Rect){ox + row->box.x, oy + row->box.y, row->box.w, row->box.h};
-            if (s->regionDetection) {
-                c->conf = lineConf < 0 ? 0 : lineConf > 1 ? 1 : lineConf;
-                c->quad = (SIMPLELPR_Quad){{{ox + x0, oy + y0}, {ox + x1 - 1, oy + y0}, {ox + x1 - 1, oy + y1 - 1}, {ox + x0, oy + y1 - 1}}};
-            }
-            c->matches = malloc(sizeof(CountryMatch *) * NCOUNTRIES);
-            for (int k = 0; k < NCOUNTRIES; k++) {
-                int fit = 0;
-                for (int L = 0; L < 3 && g_countries[k].layouts[L]; L++)
-                    fit |= fits(text, n, g_countries[k].layouts[L]);
-                if (!fit || s->w.inForce[k] <= 0)
-                    continue;
-                CountryMatch *mt = obj_new(sizeof *mt, match_destroy);
-                mt->text = malloc(sizeof(wchar_t) * (n + 1));
-                for (int i = 0; i < n; i++)
-                    mt->text[i] = (wchar_t)text[i];
-                mt->text[n] = 0;
-                mt->country = k;
-                mt->conf = sum / n;
-                mt->bbox = c->bbox;
-                mt->n = (uint32_t)n;
-                mt->elems = malloc(sizeof(SIMPLELPR_Element) * n);
-                memcpy(mt->elems, elems, sizeof(SIMPLELPR_Element) * n);
-                /* Highest weight first; ties keep table order. */
-                uint32_t at = c->n;
-                while (at > 0 && s->w.inForce[c->matches[at - 1]->country] < s->w.inForce[k])
-                    at--;
-                memmove(c->matches + at + 1, c->matches + at, sizeof(CountryMatch *) * (c->n - at));
-                c->matches[at] = mt;
-                c->n++;
-            }
-        }
+    if (n == 0)
+        return NULL;
+    Candidate *c = obj_new(sizeof *c, candidate_destroy);
+    c->bright = row->bright;
+    c->bbox = (SIMPLELPR_Rect){ox + row->box.x, oy + row->box.y, row->box.w, row->box.h};
+    if (s->regionDetection) {
+        c->conf = lineConf < 0 ? 0 : lineConf > 1 ? 1 : lineConf;
+        c->quad = (SIMPLELPR_Quad){{{ox + x0, oy + y0}, {ox + x1 - 1, oy + y0}, {ox + x1 - 1, oy + y1 - 1}, {ox + x0, oy + y1 - 1}}};
     }
-    TessBaseAPIClear(api);
-    pixDestroy(&scaled);
+    add_matches(c, s, text, n, elems);
     return c;
 }
 

@@ -116,10 +116,12 @@ static void source_destroy(Obj *o)
     obj_unref(v->eng);
 }
 
+static void network_init(void) { avformat_network_init(); }
+
 EXPORT VideoSource *SIMPLELPR_openVideoSource(Engine *e, const wchar_t *uri, int32_t format, int32_t maxW, int32_t maxH)
 {
     static pthread_once_t once = PTHREAD_ONCE_INIT;
-    pthread_once(&once, (void (*)(void))avformat_network_init);
+    pthread_once(&once, network_init);
     VideoSource *v = obj_new(sizeof *v, source_destroy);
     v->eng = obj_ref(e);
     v->uri = wcs_to_utf8(uri ? uri : L"");

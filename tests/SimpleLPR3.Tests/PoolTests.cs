@@ -26,9 +26,7 @@ namespace SimpleLPR3.Tests
             pool.realizeCountryWeights();
 
             var (bgr, w, h) = ProcessorTests.ReadBmp(ProcessorTests.Data("plate_dark.bmp"));
-            var gray = Enumerable.Range(0, w * h).Select(i => bgr[i * 3 + 1]).ToArray();
-            var bgra = Enumerable.Range(0, w * h * 4).Select(i => i % 4 == 3 ? (byte)255 : bgr[i / 4 * 3 + i % 4]).ToArray();
-            var pins = new[] { gray, bgr, bgra }.Select(b => GCHandle.Alloc(b, GCHandleType.Pinned)).ToArray();
+            var pins = new[] { ProcessorTests.Gray(bgr), bgr, ProcessorTests.Bgra(bgr) }.Select(b => GCHandle.Alloc(b, GCHandleType.Pinned)).ToArray();
             using var source = _lpr.openVideoSource(VideoTests.VideoPath, FrameFormat.FRAME_FORMAT_BGR24, 0, 0);
             source.nextFrame().Dispose();
             using var frame = source.nextFrame();

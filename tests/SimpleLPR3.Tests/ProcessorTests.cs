@@ -32,6 +32,12 @@ namespace SimpleLPR3.Tests
             return (bgr, w, h);
         }
 
+        /// <summary>The picture is grey, so each BGR pixel's green byte is its grey value.</summary>
+        internal static byte[] Gray(byte[] bgr) => Enumerable.Range(0, bgr.Length / 3).Select(i => bgr[i * 3 + 1]).ToArray();
+
+        internal static byte[] Bgra(byte[] bgr) =>
+            Enumerable.Range(0, bgr.Length / 3 * 4).Select(i => i % 4 == 3 ? (byte)255 : bgr[i / 4 * 3 + i % 4]).ToArray();
+
         internal static T Pinned<T>(byte[] data, Func<IntPtr, T> use)
         {
             var handle = GCHandle.Alloc(data, GCHandleType.Pinned);
@@ -49,14 +55,7 @@ namespace SimpleLPR3.Tests
             Assert.Equal("AB12CDE", Text(_proc.analyze(path)));
 
             var (bgr, w, h) = ReadBmp(Data("plate_dark.bmp"));
-            var gray = new byte[w * h];
-            var bgra = new byte[w * h * 4];
-            for (int i = 0; i < w * h; i++)
-            {
-                gray[i] = bgr[i * 3 + 1];
-                Array.Copy(bgr, i * 3, bgra, i * 4, 3);
-                bgra[i * 4 + 3] = 0xFF;
-            }
+            byte[] gray = Gray(bgr), bgra = Bgra(bgr);
             Assert.Equal("AB12CDE", Text(Pinned(gray, p => _proc.analyze(p, (uint)w, (uint)w, (uint)h))));
             Assert.Equal("AB12CDE", Text(Pinned(bgr, p => _proc.analyze_C3(p, (uint)w * 3, (uint)w, (uint)h, 0.114f, 0.587f, 0.299f))));
             Assert.Equal("AB12CDE", Text(Pinned(bgra, p => _proc.analyze_C4(p, (uint)w * 4, (uint)w, (uint)h, 0.114f, 0.587f, 0.299f))));

@@ -82,7 +82,7 @@ namespace SimpleLPR3.Tests
             }
 
             var (bgr, w, h) = ProcessorTests.ReadBmp(ProcessorTests.Data("plate_dark.bmp"));
-            var gray = Enumerable.Range(0, w * h).Select(i => bgr[i * 3 + 1]).ToArray();
+            var gray = ProcessorTests.Gray(bgr);
             for (uint i = 0; i < 3; i++)
                 ProcessorTests.Pinned(gray, p => tracker.processFrameCandidates(10 + i, 5 + i * 0.25, Analyse("plate_dark.png"), FrameFormat.FRAME_FORMAT_GRAY8, p, (uint)w, (uint)w, (uint)h));
             var flushed = tracker.flush().ClosedTracks.Single(t => Text(t) == "AB12CDE" && t.firstDetectionFrameId == 10);

@@ -121,7 +121,7 @@ namespace SimpleLPR3.Tests
         public void AFrameOfTheCallersOwnGoesThroughTheBufferFallback()
         {
             var (bgr, w, h) = ProcessorTests.ReadBmp(ProcessorTests.Data("plate_dark.bmp"));
-            var gray = Enumerable.Range(0, w * h).Select(i => bgr[i * 3 + 1]).ToArray();
+            var gray = ProcessorTests.Gray(bgr);
             using var frame = new ManagedFrame(gray, (uint)w, (uint)h);
             Assert.Equal("AB12CDE", ProcessorTests.Text(_proc.analyze(frame)));
         }

@@ -70,7 +70,7 @@ EXPORT int32_t SIMPLELPR_CountryMatch_element_get(CountryMatch *m, uint32_t id, 
 void gray_free(Gray *g)
 {
     if (g->own)
-        free(g->px);
+        free((void *)g->px);
     memset(g, 0, sizeof *g);
 }
 
@@ -81,16 +81,22 @@ int gray_from_buffer(Engine *e, Gray *g, const uint8_t *data, uint32_t step, uin
         return fail(e, ERR_ARGUMENT, "The image buffer is NULL");
     if (!w || !h || step < w * (uint32_t)channels)
         return fail(e, ERR_ARGUMENT, "Invalid image size %ux%u with a row step of %u bytes", w, h, step);
-    g->w = (int)w, g->h = (int)h, g->step = (int)w, g->own = 1;
-    g->px = malloc((size_t)w * h);
+    g->w = (int)w, g->h = (int)h;
+    if (channels == 1) {
+        /* Grey rows are read where they are. */
+        g->px = data, g->step = (int)step, g->own = 0;
+        return 1;
+    }
+    uint8_t *px = malloc((size_t)w * h);
     for (uint32_t y = 0; y < h; y++) {
         const uint8_t *row = data + (size_t)y * step;
         for (uint32_t x = 0; x < w; x++) {
             const uint8_t *p = row + (size_t)x * channels;
-            float v = channels == 1 ? p[0] : w0 * p[0] + w1 * p[1] + w2 * p[2];
-            g->px[(size_t)y * w + x] = (uint8_t)(v < 0 ? 0 : v > 255 ? 255 : lrintf(v));
+            float v = w0 * p[0] + w1 * p[1] + w2 * p[2];
+            px[(size_t)y * w + x] = (uint8_t)(v < 0 ? 0 : v > 255 ? 255 : lrintf(v));
         }
     }
+    g->px = px, g->step = (int)w, g->own = 1;
     return 1;
 }
 
@@ -102,11 +108,11 @@ static int gray_from_pix(Gray *g, PIX *pix)
         return 0;
     int w = pixGetWidth(p8), h = pixGetHeight(p8), wpl = pixGetWpl(p8);
     l_uint32 *data = pixGetData(p8);
-    g->w = w, g->h = h, g->step = w, g->own = 1;
-    g->px = malloc((size_t)w * h);
+    uint8_t *px = malloc((size_t)w * h);
     for (int y = 0; y < h; y++)
         for (int x = 0; x < w; x++)
-            g->px[(size_t)y * w + x] = (uint8_t)GET_DATA_BYTE(data + y * wpl, x);
+            px[(size_t)y * w + x] = (uint8_t)GET_DATA_BYTE(data + y * wpl, x);
+    g->px = px, g->w = w, g->h = h, g->step = w, g->own = 1;
     pixDestroy(&p8);
     return 1;
 }

@@ -76,8 +76,8 @@ typedef struct Candidate { Obj o; int bright; SIMPLELPR_Rect bbox; float conf; S
                            uint32_t n; CountryMatch **matches; } Candidate;
 typedef struct Candidates { Obj o; uint32_t n; Candidate **items; } Candidates;
 
-/* A grey image; px is owned when own is set. */
-typedef struct { uint8_t *px; int w, h, step, own; } Gray;
+/* A grey image; px is owned (and freed by gray_free) when own is set, else it views the caller's pixels. */
+typedef struct { const uint8_t *px; int w, h, step, own; } Gray;
 
 struct TessBaseAPI;
 void settings_init(Settings *s, Engine *e);

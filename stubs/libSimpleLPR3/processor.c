@@ -151,7 +151,7 @@ TessBaseAPI *ocr_new(Engine *e)
         fail(e, ERR_INTERNAL, "Tesseract could not load its English data (tesseract-ocr-eng)");
         return NULL;
     }
-    TessBaseAPISetPageSegMode(api, PSM_SINGLE_LINE);
+    TessBaseAPISetPageSegMode(api, PSM_SINGLE_WORD);
     TessBaseAPISetVariable(api, "tessedit_char_whitelist", "ABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789");
     TessBaseAPISetVariable(api, "debug_file", "/dev/null");
     return api;
@@ -238,19 +238,26 @@ static int find_rows(const Box *b, int n, int bright, Row *rows, int nrows, int 
 
 /* ---- reading a row ---- */
 
-static int fits(const char *text, int n, const char *layout)
+/* Look-alike pairs, by position: a layout reads the letter where it wants a digit, or the reverse. */
+static const char LOOKALIKE_LETTERS[] = "OIZSB", LOOKALIKE_DIGITS[] = "01258";
+
+/* Whether text fits layout; out gets the text as that layout reads it, look-alikes turned. */
+static int fits(const char *text, int n, const char *layout, char *out)
 {
     if ((int)strlen(layout) != n)
         return 0;
     for (int i = 0; i < n; i++) {
         int digit = text[i] >= '0' && text[i] <= '9';
-        if ((layout[i] == 'L' && digit) || (layout[i] == 'D' && !digit))
+        const char *from = layout[i] == 'L' && digit ? LOOKALIKE_DIGITS : layout[i] == 'D' && !digit ? LOOKALIKE_LETTERS : NULL;
+        const char *at = from ? strchr(from, text[i]) : NULL;
+        if (from && !at)
             return 0;
+        out[i] = at ? (from == LOOKALIKE_DIGITS ? LOOKALIKE_LETTERS : LOOKALIKE_DIGITS)[at - from] : text[i];
     }
     return 1;
 }
 
-/* Reads crop, scaled by scale, as one line; keeps A-Z and 0-9 with their boxes in image coordinates. */
+/* Reads crop, scaled by scale, as one word; keeps A-Z and 0-9 with their boxes in image coordinates. */
 static int ocr_line(TessBaseAPI *api, PIX *crop, float scale, int ox, int oy, char *text, SIMPLELPR_Element *elems, float *lineConf)
 {
     PIX *scaled = pixScale(crop, scale, scale);
@@ -282,7 +289,8 @@ static int ocr_line(TessBaseAPI *api, PIX *crop, float scale, int ox, int oy, ch
     return n;
 }
 
-/* One match for each enabled country one of whose layouts the text fits, highest weight first. */
+/* One match for each enabled country one of whose layouts the text fits, read through that layout,
+ * highest weight first. */
 static void add_matches(Candidate *c, const Settings *s, const char *text, int n, const SIMPLELPR_Element *elems)
 {
     float sum = 0;
@@ -290,22 +298,23 @@ static void add_matches(Candidate *c, const Settings *s, const char *text, int n
         sum += elems[i].fConfidence;
     c->matches = malloc(sizeof(CountryMatch *) * NCOUNTRIES);
     for (int k = 0; k < NCOUNTRIES; k++) {
+        char read[64];
         int fit = 0;
-        for (int L = 0; L < 3 && g_countries[k].layouts[L]; L++)
-            fit |= fits(text, n, g_countries[k].layouts[L]);
+        for (int L = 0; L < 3 && g_countries[k].layouts[L] && !fit; L++)
+            fit = fits(text, n, g_countries[k].layouts[L], read);
         if (!fit || s->w.inForce[k] <= 0)
             continue;
         CountryMatch *mt = obj_new(sizeof *mt, match_destroy);
+        mt->elems = malloc(sizeof(SIMPLELPR_Element) * n);
+        memcpy(mt->elems, elems, sizeof(SIMPLELPR_Element) * n);
         mt->text = malloc(sizeof(wchar_t) * (n + 1));
         for (int i = 0; i < n; i++)
-            mt->text[i] = (wchar_t)text[i];
+            mt->text[i] = (wchar_t)(mt->elems[i].glyph = read[i]);
         mt->text[n] = 0;
         mt->country = k;
         mt->conf = sum / n;
         mt->bbox = c->bbox;
         mt->n = (uint32_t)n;
-        mt->elems = malloc(sizeof(SIMPLELPR_Element) * n);
-        memcpy(mt->elems, elems, sizeof(SIMPLELPR_Element) * n);
         /* Ties keep table order. */
         uint32_t at = c->n;
         while (at > 0 && s->w.inForce[c->matches[at - 1]->country] < s->w.inForce[k])

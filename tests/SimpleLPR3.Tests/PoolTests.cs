@@ -56,7 +56,7 @@ namespace SimpleLPR3.Tests
                 Assert.Equal((0u, 5u), (pool.get_ongoingRequestCount(1), pool.get_ongoingRequestCount(STREAM_ID_ANY)));
                 Assert.Equal((1.5, "AB12CDE"), first[10]);
                 Assert.Equal((2.5, "AB123CD,XY7890"), first[11]);
-                Assert.Equal((3.5, "1234BCD"), first[12]);
+                Assert.Equal((3.5, "IZ34BCD"), first[12]);
 
                 var second = new Dictionary<uint, string>();
                 while (pool.get_ongoingRequestCount(STREAM_ID_ANY) > 0)

@@ -53,6 +53,7 @@ namespace SimpleLPR3.Tests
             using (var stream = File.OpenRead(path))
                 Assert.Equal("AB12CDE", Text(_proc.analyze(stream)));
             Assert.Equal("AB12CDE", Text(_proc.analyze(path)));
+            Assert.Equal("LK61XWN", Text(_proc.analyze(Data("lk61xwn.png"))));
 
             var (bgr, w, h) = ReadBmp(Data("plate_dark.bmp"));
             byte[] gray = Gray(bgr), bgra = Bgra(bgr);
@@ -86,6 +87,16 @@ namespace SimpleLPR3.Tests
         }
 
         [Fact]
+        public void EachCountryReadsLookAlikesThroughItsLayout()
+        {
+            var c = Assert.Single(_proc.analyze(Data("mn07pqr.png")));
+            var gbr = Assert.Single(c.matches, m => m.countryISO == "GBR");
+            Assert.Equal("MN07PQR", gbr.text);
+            Assert.Equal("MN07PQR", new string(gbr.elements.Select(e => e.glyph).ToArray()));
+            Assert.Equal("MNO7PQR", Assert.Single(c.matches, m => m.countryISO == "USA").text);
+        }
+
+        [Fact]
         public void RegionDetectionGivesTheCornersOrZeros()
         {
             Assert.True(_proc.plateRegionDetectionEnabled);
@@ -108,7 +119,7 @@ namespace SimpleLPR3.Tests
         {
             var c = Assert.Single(_proc.analyze(Data("plate_light.png")));
             Assert.False(c.brightBackground);
-            Assert.Equal(new[] { "1234BCD/USA", "1234BCD/ESP" }, c.matches.Select(m => m.text + "/" + m.countryISO));
+            Assert.Equal(new[] { "1234BCD/USA", "IZ34BCD/GBR", "1234BCD/ESP", "IZ348CD/FRA" }, c.matches.Select(m => m.text + "/" + m.countryISO));
 
             var texts = _proc.analyze(Data("two_plates.png")).OrderBy(x => x.bbox.X).Select(x => x.matches[0].text);
             Assert.Equal(new[] { "AB123CD", "XY7890" }, texts);

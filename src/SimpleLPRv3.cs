@@ -264,6 +264,9 @@ namespace SimpleLPR3
         public NativeCandidatesList(SimpleLPRImpl engine, Shimmy shimmy, IntPtr nativeHandle)
         {
             _shimmy = shimmy;
+            // Balanced by onReleaseRef in Dispose, so the native module stays loaded while the
+            // list still holds its handle.
+            _shimmy.onNewRef();
 
             _nativeHandle = nativeHandle;
 
@@ -283,6 +286,7 @@ namespace SimpleLPR3
                     // finalizer does nothing.
                     _shimmy.ReferenceCounted_release(_nativeHandle);
                     _nativeHandle = IntPtr.Zero;
+                    _shimmy.onReleaseRef();
                 }
 
                 _disposed = true;

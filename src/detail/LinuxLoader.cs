@@ -31,7 +31,7 @@ namespace SimpleLPR3.detail
         dlsym_libdl(IntPtr handle, string symbol);
 
         [DllImport("libdl.so.2", EntryPoint = "dlerror")]
-        extern static string
+        extern static IntPtr
         dlerror_libdl();
 
         [DllImport("libdl.so.2", EntryPoint = "dlclose")]
@@ -47,7 +47,7 @@ namespace SimpleLPR3.detail
         dlsym_libc(IntPtr handle, string symbol);
 
         [DllImport("libc.so", EntryPoint = "dlerror")]
-        extern static string
+        extern static IntPtr
         dlerror_libc();
 
         [DllImport("libc.so", EntryPoint = "dlclose")]
@@ -156,9 +156,9 @@ namespace SimpleLPR3.detail
             switch (probeStatus_)
             {
             case ProbeStatus.INIT:
-                return dlerror_libdl();
+                return Marshal.PtrToStringAnsi(dlerror_libdl());
             case ProbeStatus.LIBDL_FAILED:
-                return dlerror_libc();
+                return Marshal.PtrToStringAnsi(dlerror_libc());
             case ProbeStatus.LIBC_FAILED:
                 throw new DllNotFoundException("dlerror not found in neither libdl.so nor libc.so");
             default:

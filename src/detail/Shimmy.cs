@@ -78,9 +78,9 @@ namespace SimpleLPR3.detail
 
 				case WorkingOSPlatform.Linux:
 
-					// The flag value 2 is RTLD_NOW: all symbols are resolved at load time, so a
-					// missing dependency fails here rather than at the first call.
-					hLib = LinuxLoader.dlopen(libPath, 2);
+					// RTLD_NOW resolves all symbols at load time, so a missing dependency fails
+					// here rather than at the first call.
+					hLib = LinuxLoader.dlopen(libPath, LinuxLoader.RTLD_NOW);
 					break;
 			}
 
@@ -166,9 +166,8 @@ namespace SimpleLPR3.detail
 					uint ctr = 0;
 					while (Marshal.ReadInt32(ptr, (int)ctr) != 0) ctr += 4;
 
-					uint sLen = ctr;
-					byte[] strData = new byte[sLen];
-					Marshal.Copy(ptr, strData, 0, (int)sLen);
+					byte[] strData = new byte[ctr];
+					Marshal.Copy(ptr, strData, 0, (int)ctr);
 
 					sRet = Encoding.UTF32.GetString(strData);
 					break;
@@ -184,11 +183,9 @@ namespace SimpleLPR3.detail
 		private void pin<del>(ref del pinnedDelegate) where del : class
 		{
 			Type delType = typeof(del);
-			var delDelegate = Marshal.GetDelegateForFunctionPointer(
+			pinnedDelegate = Marshal.GetDelegateForFunctionPointer(
 				get_proc_address(_hSimpleLPRNative, delType.Name),
-				delType) as Delegate;
-
-			pinnedDelegate = delDelegate as del;
+				delType) as del;
 		}
 
 		/// <summary>
@@ -206,11 +203,9 @@ namespace SimpleLPR3.detail
 				return false;
 			}
 
-			var delDelegate = Marshal.GetDelegateForFunctionPointer(
+			pinnedDelegate = Marshal.GetDelegateForFunctionPointer(
 				pSymbol,
-				delType) as Delegate;
-
-			pinnedDelegate = delDelegate as del;
+				delType) as del;
 			return pinnedDelegate != null;
 		}
 

@@ -140,7 +140,7 @@ namespace SimpleLPR3
       float tmp;
       int ret = _shimmy.ProcessorPool_countryFromIdWeight_get(_hProcessorPool, id, out tmp);
       check(ret > 0);
-      return (float)tmp;
+      return tmp;
     }
 
     public void set_countryWeight(uint id, float val)
@@ -154,7 +154,7 @@ namespace SimpleLPR3
       float tmp;
       int ret = _shimmy.ProcessorPool_countryFromStringWeight_get(_hProcessorPool, id, out tmp);
       check(ret > 0);
-      return (float)tmp;
+      return tmp;
     }
 
     public void set_countryWeight(string id, float val)
@@ -417,7 +417,7 @@ namespace SimpleLPR3
   }
 
   //-------------------------------------------------------------------------------
-  // Tracker result
+  // Tracked plate candidate
   //-------------------------------------------------------------------------------
   internal sealed class TrackedPlateCandidateImpl : ITrackedPlateCandidate
   {
